@@ -70,7 +70,7 @@ namespace ConDoc.Desktop.Client.Tests
         [Fact]
         public void EditedDocumentIsUploaded()
         {
-            string document = EditWithServer("first text\n", "CONDOC_EDITOR_APPEND", "added line");
+            string document = EditWithServer("CONDOC_EDITOR_APPEND", "added line");
 
             Assert.Equal("first text\nadded line\n", File.ReadAllText(document));
             Assert.Contains("status=1 processName=xdg-open", _serverOutput.ToString());
@@ -81,7 +81,7 @@ namespace ConDoc.Desktop.Client.Tests
         [Fact]
         public void UnchangedDocumentIsNotUploaded()
         {
-            string document = EditWithServer("first text\n", "CONDOC_EDITOR_APPEND", "");
+            string document = EditWithServer("CONDOC_EDITOR_APPEND", "");
 
             Assert.Equal("first text\n", File.ReadAllText(document));
             Assert.Contains("status=2 processName=xdg-open", _serverOutput.ToString());
@@ -91,18 +91,18 @@ namespace ConDoc.Desktop.Client.Tests
         [Fact]
         public void EditorThatNeverLocksTimesOut()
         {
-            EditWithServer("first text\n", "CONDOC_EDITOR_NOLOCK", "1");
+            EditWithServer("CONDOC_EDITOR_NOLOCK", "1");
 
             Assert.Contains("status=2 processName=Timeout xdg-open", _serverOutput.ToString());
         }
 
-        // Serves one document a.txt, runs the client on its link with the stand-in editor
+        // Serves one document a.txt holding "first text", runs the client on its link with the stand-in editor
         // registered, and checks that the client ended and left nothing in Downloads/.
         // The server's output is read whole once it has ended.
-        private string EditWithServer(string text, string editorVariable, string editorValue)
+        private string EditWithServer(string editorVariable, string editorValue)
         {
             string document = Path.Combine(_documentFolder, "a.txt");
-            File.WriteAllText(document, text);
+            File.WriteAllText(document, "first text\n");
             _server = Start(Path.Combine(BuildOutput("stubs/DocumentServer"), "DocumentServer.dll"), new[] { FreePort().ToString(), _documentFolder }, null, true);
             var linkPrinted = new System.Threading.ManualResetEventSlim();
             _server.OutputDataReceived += (sender, e) =>
