@@ -128,7 +128,7 @@ namespace ConDoc.Desktop.Client
 
                 string fileType = Task.Run(async () => await GetDocumentExtension(_tokenGuid)).Result;
                 WriteLog("file extension is: " + fileType);
-                _localFileName = _localFileName + "." + fileType;
+                _localFileName = _localFileName + "." + System.IO.Path.GetFileName(fileType);
                 
 
 
@@ -156,10 +156,10 @@ namespace ConDoc.Desktop.Client
                     StartInfo = new ProcessStartInfo(filename) { UseShellExecute = true, Arguments = _localFileName },
 
                 };
-                proc.Start();
+                bool processStarted = proc.Start();
                 
 
-                string processName = proc.ProcessName;
+                string processName = processStarted ? proc.ProcessName : string.Empty;
                 WriteLog("Process started " + processName);
                 Task.Run(async () => await SendStatusUpdate(_tokenGuid, processName, DocumentClientTokenStatusEnum.Editing)).Wait();
                 
@@ -171,7 +171,7 @@ namespace ConDoc.Desktop.Client
 
                 DateTime lastWrite = fInfo.LastWriteTime;
 
-                if (_trashEditors.Contains(proc.ProcessName))
+                if (_trashEditors.Contains(processName))
                 {
                     WriteLog("process was a trash editor");
                     Task.Run(async () => await SendStatusUpdate(_tokenGuid, processName, DocumentClientTokenStatusEnum.OpenedWithUnsupportedClient)).Wait();
@@ -249,7 +249,9 @@ namespace ConDoc.Desktop.Client
                     //update file in ConDoc
 
                     WriteLog("uploading file");
+                    _uploadPending = true;
                     Task.Run(async () => await UploadFile(_tokenGuid, _editingFileLocation)).Wait();
+                    _uploadPending = false;
                     WriteLog("upload finished");
                 }
                 else
@@ -274,11 +276,11 @@ namespace ConDoc.Desktop.Client
             }
             finally
             {
-                //this stuff needs to stay: even after launcher throws errors this must still run
+                //this stuff needs to stay: even after launcher throws errors this must still run, but an edited file whose upload failed is kept
                 try
                 {
                     WriteLog("cleaning up");
-                    System.IO.File.Delete(_editingFileLocation);
+                    if (!_uploadPending) System.IO.File.Delete(_editingFileLocation);
 
                 }
                 catch
@@ -321,7 +323,7 @@ namespace ConDoc.Desktop.Client
             catch (Exception x)
             {
                 WriteLog(x.Message);
-
+                throw;
             }
         }
 
@@ -330,6 +332,7 @@ namespace ConDoc.Desktop.Client
         {
             var url = new Uri(string.Format("{0}/WebServices/Handlers/DesktopClientDownloadHandler.ashx?tokenGuid={1}", client.BaseAddress, pTokenGuid));
             HttpResponseMessage response = await client.GetAsync(url.AbsoluteUri);
+            if (response.StatusCode != HttpStatusCode.OK) throw new Exception("download failed for token guid: " + pTokenGuid);
             Stream ContentStream = await response.Content.ReadAsStreamAsync();
             return ContentStream;
 
@@ -339,6 +342,7 @@ namespace ConDoc.Desktop.Client
         {
             var url = new Uri(string.Format("{0}/WebServices/Handlers/DesktopClientGetFileExtensionHandler.ashx?tokenGuid={1}", client.BaseAddress, pTokenGuid));
             HttpResponseMessage response = await client.GetAsync(url.AbsoluteUri);
+            if (response.StatusCode != HttpStatusCode.OK) throw new Exception("file extension failed for token guid: " + pTokenGuid);
             string fileExt = await response.Content.ReadAsStringAsync();
             return fileExt;
 
@@ -351,7 +355,8 @@ namespace ConDoc.Desktop.Client
             new MultipartFormDataContent())
             {
                 content.Add(new StreamContent(File.OpenRead(pLocalFilePath)), fileName, fileName);
-                await client.PostAsync(url, content);
+                var response = await client.PostAsync(url, content);
+                if (response.StatusCode != HttpStatusCode.OK) throw new Exception("upload failed for token guid: " + pTokenGuid);
             }
         }
         private static async Task SendHeartbeat(Guid pTokenGuid)
@@ -374,7 +379,7 @@ namespace ConDoc.Desktop.Client
 
         private static async Task SendStatusUpdate(Guid pTokenGuid, string pProcessName, DocumentClientTokenStatusEnum pStatus)
         {
-            var url = new Uri(string.Format("{0}/WebServices/Handlers/DesktopClientHeartbeatHandler.ashx?tokenGuid={1}&tokenStatus={2}&processName={3}", client.BaseAddress, pTokenGuid, (int)pStatus, pProcessName));
+            var url = new Uri(string.Format("{0}/WebServices/Handlers/DesktopClientHeartbeatHandler.ashx?tokenGuid={1}&tokenStatus={2}&processName={3}", client.BaseAddress, pTokenGuid, (int)pStatus, Uri.EscapeDataString(pProcessName)));
             using (MultipartFormDataContent content =
             new MultipartFormDataContent())
             {
@@ -384,6 +389,7 @@ namespace ConDoc.Desktop.Client
         private static string _localFileName = string.Concat("ConDocEditFile", (int)((DateTime.Now - DateTime.Today).TotalSeconds));
         private static int _heartbeatCycleTime = 30000;
         private static string _editingFileLocation;
+        private static bool _uploadPending;
         private static Process proc;
         private static string _currentVersion = "v1.1.0";
 

@@ -1,6 +1,6 @@
 // Stand-in for the document server: a working replacement of the four handlers under
 // /WebServices/Handlers/ that the desktop client calls. It serves the files of a folder,
-// one token each, on 127.0.0.1.
+// one token each, on 127.0.0.1; a token whose file has been removed is no longer served.
 // Usage: DocumentServer <port> <folder>
 using System;
 using System.IO;
@@ -20,7 +20,7 @@ app.Urls.Add("http://127.0.0.1:" + port);
 app.Run(async context =>
 {
     var request = context.Request;
-    if (!Guid.TryParse(request.Query["tokenGuid"], out Guid token) || !documents.TryGetValue(token, out string document))
+    if (!Guid.TryParse(request.Query["tokenGuid"], out Guid token) || !documents.TryGetValue(token, out string document) || !File.Exists(document))
     {
         context.Response.StatusCode = 404;
         return;

@@ -79,6 +79,15 @@ namespace ConDoc.Desktop.Client.Tests
         }
 
         [Fact]
+        public void EditedDocumentIsKeptWhenItsUploadIsRefused()
+        {
+            EditWithServer("CONDOC_EDITOR_APPEND", "added line", true);
+
+            Assert.DoesNotContain("upload finished", ReadLog());
+            Assert.Equal("first text\nadded line\n", File.ReadAllText(Directory.GetFiles(Path.Combine(_clientFolder, "Downloads")).Single()));
+        }
+
+        [Fact]
         public void UnchangedDocumentIsNotUploaded()
         {
             string document = EditWithServer("CONDOC_EDITOR_APPEND", "");
@@ -97,9 +106,10 @@ namespace ConDoc.Desktop.Client.Tests
         }
 
         // Serves one document a.txt holding "first text", runs the client on its link with the stand-in editor
-        // registered, and checks that the client ended and left nothing in Downloads/.
+        // registered, and checks that the client ended and, unless the document was removed from the server
+        // once it was being edited, left nothing in Downloads/.
         // The server's output is read whole once it has ended.
-        private string EditWithServer(string editorVariable, string editorValue)
+        private string EditWithServer(string editorVariable, string editorValue, bool removeDocumentWhileEditing = false)
         {
             string document = Path.Combine(_documentFolder, "a.txt");
             File.WriteAllText(document, "first text\n");
@@ -109,6 +119,7 @@ namespace ConDoc.Desktop.Client.Tests
             {
                 lock (_serverOutput) _serverOutput.AppendLine(e.Data);
                 if (e.Data != null && e.Data.StartsWith("a.txt ")) linkPrinted.Set();
+                if (removeDocumentWhileEditing && e.Data != null && e.Data.EndsWith("status=1 processName=xdg-open")) File.Delete(document);
             };
             _server.BeginOutputReadLine();
             Assert.True(linkPrinted.Wait(TimeSpan.FromSeconds(30)));
@@ -124,7 +135,7 @@ namespace ConDoc.Desktop.Client.Tests
             }));
             _server.Kill();
             _server.WaitForExit();
-            Assert.Empty(Directory.GetFiles(Path.Combine(_clientFolder, "Downloads")));
+            if (!removeDocumentWhileEditing) Assert.Empty(Directory.GetFiles(Path.Combine(_clientFolder, "Downloads")));
             return document;
         }
 
