@@ -110,8 +110,7 @@ namespace ConDoc.Desktop.Client
                     {
                     
                     args[0] = args[0].Replace("condocdesktopclient" + _currentVersion + ":", ""); 
-                    var parameters = new List<string>();
-                    parameters = args[0].Split('&').ToList();
+                    var parameters = args[0].Split('&').ToList();
                     if (parameters.Count == 2)
                     {
                         _tokenGuid = Guid.Parse(parameters[0]);
@@ -333,8 +332,7 @@ namespace ConDoc.Desktop.Client
             var url = new Uri(string.Format("{0}/WebServices/Handlers/DesktopClientDownloadHandler.ashx?tokenGuid={1}", client.BaseAddress, pTokenGuid));
             HttpResponseMessage response = await client.GetAsync(url.AbsoluteUri);
             if (response.StatusCode != HttpStatusCode.OK) throw new Exception("download failed for token guid: " + pTokenGuid);
-            Stream ContentStream = await response.Content.ReadAsStreamAsync();
-            return ContentStream;
+            return await response.Content.ReadAsStreamAsync();
 
         }
 
@@ -343,8 +341,7 @@ namespace ConDoc.Desktop.Client
             var url = new Uri(string.Format("{0}/WebServices/Handlers/DesktopClientGetFileExtensionHandler.ashx?tokenGuid={1}", client.BaseAddress, pTokenGuid));
             HttpResponseMessage response = await client.GetAsync(url.AbsoluteUri);
             if (response.StatusCode != HttpStatusCode.OK) throw new Exception("file extension failed for token guid: " + pTokenGuid);
-            string fileExt = await response.Content.ReadAsStringAsync();
-            return fileExt;
+            return await response.Content.ReadAsStringAsync();
 
         }
         private static async Task UploadFile(Guid pTokenGuid, string pLocalFilePath)
@@ -383,7 +380,7 @@ namespace ConDoc.Desktop.Client
             using (MultipartFormDataContent content =
             new MultipartFormDataContent())
             {
-                var response = await client.PostAsync(url.AbsoluteUri, content);
+                await client.PostAsync(url.AbsoluteUri, content);
             }
         }
         private static string _localFileName = string.Concat("ConDocEditFile", (int)((DateTime.Now - DateTime.Today).TotalSeconds));
