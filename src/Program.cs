@@ -241,9 +241,9 @@ namespace ConDoc.Desktop.Client
 
 
                 fInfo.Refresh();
-                DateTime processModifiedTimeout = fInfo.LastWriteTime;
+                DateTime lastWriteAfterEditing = fInfo.LastWriteTime;
 
-                if (lastWrite < processModifiedTimeout)
+                if (lastWrite < lastWriteAfterEditing)
                 {
                     //update file in ConDoc
 
